@@ -262,12 +262,12 @@ namespace AlvaVel
 
         internal void Browse(int direction)
         {
-            if (_activeStory != null && CanUseControls(_activeStory)) _activeStory.Browse(direction);
+            if (_activeStory != null && CanUseKeys(_activeStory)) _activeStory.Browse(direction);
         }
 
         internal void Click()
         {
-            if (_activeStory != null && CanUseControls(_activeStory)) _activeStory.Click();
+            if (_activeStory != null && CanUseKeys(_activeStory)) _activeStory.Click();
         }
 
         internal void Repeat()
