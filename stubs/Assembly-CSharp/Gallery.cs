@@ -143,16 +143,16 @@ namespace LL.Naninovel.UI
             LoadCGTextures();
         }
 
-        // Loads the unlocked pictures of this entry; they arrive on the next frame.
+        // Loads the unlocked pictures of this entry; they replace the previous ones on the next frame.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public UniTask LoadCGTextures()
         {
-            LoadedTextures.Clear();
             var entry = Entry;
             return UniTask.NextFrame().ContinueWith(() =>
             {
-                if (entry != Entry || entry == null) return;
-                for (var i = 0; i < entry.Textures.Length; i++) if (i < entry.Unlocked.Length && entry.Unlocked[i]) LoadedTextures.Add(entry.Textures[i]);
+                if (entry != Entry) return;
+                LoadedTextures.Clear();
+                if (entry != null) for (var i = 0; i < entry.Textures.Length; i++) if (i < entry.Unlocked.Length && entry.Unlocked[i]) LoadedTextures.Add(entry.Textures[i]);
             });
         }
 
