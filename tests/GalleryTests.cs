@@ -1,4 +1,3 @@
-using System.Linq;
 using LL.Naninovel.UI;
 using LL.PublicModel;
 using Naninovel;
@@ -29,8 +28,8 @@ public class GalleryTests
         }
         s.Host.Register(page);
         page.Initialize();
-        page.SetVisibility(true);
         Player.RunFrame(); Player.RunFrame();
+        page.SetVisibility(true);
         return page;
     }
 
