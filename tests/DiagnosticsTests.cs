@@ -67,6 +67,20 @@ public class DiagnosticsTests
         Assert.False(s.Logged("[IMAGE] event=ANNOUNCED"));
     }
 
+    [Fact]
+    public void ReplacingTheCautionSpriteBeforeTwoSecondsSpeaksNoCaution()
+    {
+        using var s = new Session();
+        var player = Host.Page<LLIntroSequencePlayer>("IntroPlayer");
+        player.Play(Intro("Caution"));
+        var mark = s.Spoken.Length;
+        Player.Wait(1f);
+        player.transform.Find("IntroTimeline/Item1").GetComponent<UnityEngine.UI.Image>().sprite = new Sprite { name = "Caution" };
+        Player.Wait(2f);
+        Assert.DoesNotContain(Caution, s.SpokenSince(mark));
+        Assert.True(s.Logged("[ERROR] image_alternative_mismatch"));
+    }
+
     private static LLIntroSequence Intro(params string[] sprites)
     {
         var intro = new LLIntroSequence { name = "StartupIntro" };
