@@ -336,7 +336,7 @@ internal sealed class SettingsMenuHandler
             if (ui is LL_GameSettingsMenu settings) { Register(settings); _pages[settings].Focus("INITIAL", true); }
     }
 
-    internal bool IsActive(IManagedUI page) { return _manager != null && _manager.IsActiveModalUI(page); }
+    internal bool IsActive(IManagedUI page) { return _manager != null && (!_manager.AnyModal || _manager.IsActiveModalUI(page)); }
 
     private void Register(LL_GameSettingsMenu settings)
     {

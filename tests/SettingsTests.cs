@@ -86,6 +86,24 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void ClosingThePageOpenedFromAPrinterGivesFocusBackToItsButton()
+    {
+        using var s = new Session();
+        var menu = Menu(s);
+        // The printer is no modal page: it counts as active once no modal page is shown.
+        var printer = Host.Page<LL_RevealableTextPrinterPanel>("LL_WidePrinter");
+        var opener = Host.Add<Button>(printer, "SettingsButton");
+        opener.onClick.AddListener(printer.TriggerSettting);
+        s.Host.Register(printer, false);
+        printer.SetVisibility(true);
+        EventSystem.current.SetSelectedGameObject(opener.gameObject);
+        Click(opener.gameObject);
+        Assert.Equal("FullScreen", Selected);
+        menu.SetVisibility(false);
+        Assert.Equal("SettingsButton", Selected);
+    }
+
+    [Fact]
     public void DownFromTheLastAvailableControlWrapsPastUnavailableOnes()
     {
         using var s = new Session();

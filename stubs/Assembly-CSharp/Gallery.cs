@@ -289,19 +289,28 @@ namespace LL.Naninovel.UI
             wired = true;
             previousButton?.onClick.AddListener(Previous); continueButton?.onClick.AddListener(Continue);
             pauseButton?.onClick.AddListener(Pause); stopButton?.onClick.AddListener(Stop); nextButton?.onClick.AddListener(Next);
+            ShowState();
+        }
+
+        // Play is offered while nothing plays, pause only while playing, stop while a track is playing or paused.
+        void ShowState()
+        {
+            if (continueButton != null) continueButton.interactable = !IsPlaying;
+            if (pauseButton != null) pauseButton.interactable = IsPlaying;
+            if (stopButton != null) stopButton.interactable = IsPlaying || IsPaused;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PlayMusic(LL_MusicEntry music) { Current = music; IsPlaying = music != null; IsPaused = false; }
+        public void PlayMusic(LL_MusicEntry music) { Current = music; IsPlaying = music != null; IsPaused = false; ShowState(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Pause() { if (IsPlaying) { IsPlaying = false; IsPaused = true; } }
+        public void Pause() { if (IsPlaying) { IsPlaying = false; IsPaused = true; } ShowState(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Continue() { if (Current != null) { IsPlaying = true; IsPaused = false; } else if (Playlist.Count > 0) PlayMusic(Playlist[0]); }
+        public void Continue() { if (Current != null) { IsPlaying = true; IsPaused = false; } else if (Playlist.Count > 0) PlayMusic(Playlist[0]); ShowState(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Stop() { IsPlaying = false; IsPaused = false; }
+        public void Stop() { IsPlaying = false; IsPaused = false; ShowState(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Next() => Step(1);
