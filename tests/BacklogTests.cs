@@ -82,6 +82,25 @@ public class BacklogTests
     }
 
     [Fact]
+    public void AnInputModeSwitchRefocusesTheNewestRowAndDisablingSilencesThePage()
+    {
+        using var s = new Session();
+        var page = s.Host.Register(Page());
+        page.SpawnMessage("One", null);
+        var last = (LL_BacklogMessageUI)page.SpawnMessage("Two", null);
+        Show(page);
+        EventSystem.current.SetSelectedGameObject(null);
+        s.Host.Input.InputMode = Naninovel.InputMode.Gamepad;
+        s.Host.Input.InputMode = Naninovel.InputMode.MouseAndKeyboard;
+        Assert.Equal(last.PlayVoiceButton.gameObject, Selected);
+        page.gameObject.SetActive(false);
+        page.gameObject.SetActive(true);
+        var mark = s.Spoken.Length;
+        EventSystem.current.Move(MoveDirection.Up);
+        Assert.Empty(s.SpokenSince(mark));
+    }
+
+    [Fact]
     public void EmptyHistoryOpensOnCloseWithNoRecords()
     {
         using var s = new Session();

@@ -14,6 +14,20 @@ public class ChoiceTests
         return panel;
     }
 
+    // A choice panel whose next button is made without a LabeledButton label when Plain is set.
+    class PlainPanel : ChoiceHandlerPanel
+    {
+        public bool Plain;
+        protected override ChoiceHandlerButton CreateChoiceButton()
+        {
+            if (!Plain) return base.CreateChoiceButton();
+            var go = new GameObject("Plain");
+            go.transform.SetParent(transform);
+            go.AddComponent<UnityEngine.UI.Button>();
+            return go.AddComponent<ChoiceHandlerButton>();
+        }
+    }
+
     static bool Sampling(Session s, string name) => s.Host.Input.IsSampling(name);
 
     [Fact]
@@ -64,5 +78,31 @@ public class ChoiceTests
         Assert.Empty(s.SpokenSince(mark));
         Player.RunFrame();
         Assert.Equal(new[] { "2 choices. Please choose. Go left" }, s.SpokenSince(mark));
+    }
+
+    [Fact]
+    public void LockedAndUnlabeledChoicesAreSkippedAndTheOrderFollowsLockChanges()
+    {
+        using var s = new Session();
+        var panel = s.Host.Register(Host.Page<PlainPanel>("LL_ButtonListChoiceHandler"), false);
+        foreach (var summary in new[] { "A", "B", "C" }) panel.AddChoiceButton(summary);
+        panel.Plain = true; panel.AddChoiceButton("Plain");
+        Assert.True(s.Logged("[ERROR] choice_label_missing"));
+        panel.SetVisibility(true);
+        Player.RunFrame();
+        Assert.Equal("3 choices. Please choose. A", s.Last);
+        panel.ChoiceButtons[1].HandleLockChanged(true);
+        EventSystem.current.Move(MoveDirection.Down);
+        Assert.Equal("C", s.Last);
+        EventSystem.current.Move(MoveDirection.Down);
+        Assert.Equal("A", s.Last);
+        panel.ChoiceButtons[1].HandleLockChanged(false);
+        EventSystem.current.Move(MoveDirection.Down);
+        Assert.Equal("B", s.Last);
+        panel.RemoveChoiceButton(panel.ChoiceButtons[0]);
+        EventSystem.current.Move(MoveDirection.Down);
+        Assert.Equal("C", s.Last);
+        EventSystem.current.Move(MoveDirection.Down);
+        Assert.Equal("B", s.Last);
     }
 }

@@ -54,6 +54,22 @@ public class ConfirmationTests
     }
 
     [Fact]
+    public void AnInputModeSwitchKeepsFocusAndDisablingSilencesTheDialogUntilItIsShownAgain()
+    {
+        using var s = new Session();
+        var dialog = Dialog(s);
+        Show(s, dialog, "Quit the game?");
+        s.Host.Input.InputMode = Naninovel.InputMode.Gamepad;
+        s.Host.Input.InputMode = Naninovel.InputMode.MouseAndKeyboard;
+        Assert.EndsWith("CancelButton", EventSystem.current.currentSelectedGameObject.name);
+        Assert.Equal(new[] { "Confirm, button." }, Move(s, MoveDirection.Left));
+        dialog.gameObject.SetActive(false);
+        dialog.gameObject.SetActive(true);
+        Assert.Empty(Move(s, MoveDirection.Left));
+        Assert.Equal(new[] { "Overwrite?. Cancel, button." }, Show(s, dialog, "Overwrite?"));
+    }
+
+    [Fact]
     public void ANoticeFocusesItsCloseButtonAndWaitsForARebuiltLabel()
     {
         using var s = new Session();

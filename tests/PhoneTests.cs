@@ -66,6 +66,26 @@ public class PhoneTests
     }
 
     [Fact]
+    public void AModalConsoleOrChoiceInFrontOrHiddenUIBlocksAndDisablingRestartsBrowsing()
+    {
+        using var s = new Session();
+        var (phone, _) = Chat(s);
+        foreach (var text in new[] { "One", "Two" }) phone.SpawnBubble("jiang", text);
+        Player.RunFrame();
+        Press(s, "w");
+        var dialog = s.Host.Register(Host.Page<Naninovel.UI.ConfirmationPanel>("Other"));
+        var choice = s.Host.Register(Host.Page<Naninovel.UI.ChoiceHandlerPanel>("LL_ButtonListChoiceHandler"), false);
+        choice.AddChoiceButton("Stay");
+        void Gate(System.Action on, System.Action off) { on(); Assert.Empty(Press(s, "w")); Assert.Empty(Press(s, "s")); off(); }
+        Gate(() => dialog.SetVisibility(true), () => dialog.SetVisibility(false));
+        Gate(() => Naninovel.ConsoleGUI.Visible = true, () => Naninovel.ConsoleGUI.Visible = false);
+        Gate(() => choice.SetVisibility(true), () => choice.SetVisibility(false));
+        Gate(() => s.Host.Camera.RenderUI = false, () => s.Host.Camera.RenderUI = true);
+        Gate(() => phone.gameObject.SetActive(false), () => phone.gameObject.SetActive(true));
+        Assert.Equal(new[] { "Jiang. Two" }, Press(s, "w"));
+    }
+
+    [Fact]
     public void AnUnknownStickerIsNotDescribedAndTheBrowseIsReported()
     {
         using var s = new Session();

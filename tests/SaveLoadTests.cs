@@ -75,6 +75,30 @@ public class SaveLoadTests
         Assert.Equal(menu.saveGrid.Slots[0].gameObject, EventSystem.current.currentSelectedGameObject);
     }
 
+    [Fact]
+    public void LoadModeReadsTheQuickSavePageAndHidingReturnsFocusToTheOpener()
+    {
+        using var s = new Session();
+        var title = s.Host.Register(Host.Page<Naninovel.UI.CustomUI>("LL_TitleUI"), false);
+        var opener = Host.Add<Button>(title, "LoadButton");
+        title.SetVisibility(true);
+        EventUtils.Select(opener.gameObject);
+        var menu = Menu(s);
+        menu.quickLoadGrid.States[2] = Save("0.9");
+        menu.Initialize();
+        Player.RunFrame();
+        menu.SetPresentationMode(LL_SaveLoadMode.Load);
+        menu.ChangeVisibility(true);
+        for (var i = 0; i < 3; i++) Player.RunFrame();
+        Assert.Equal("Load. Page 1. Slot 1, empty.", s.Last);
+        menu.pageList.SelectPage(new LL_SaveLoadPageInfo(LL_SaveLoadPageType.QuickSave, 0));
+        Assert.Equal("Quick saves, selected, radio option.", s.Last);
+        Assert.Equal("Slot 2, 2026/12/14 10:00. Version: 0.9.", Move(s, MoveDirection.Down, menu.quickLoadGrid.Slots[0].gameObject));
+        menu.ChangeVisibility(false);
+        for (var i = 0; i < 3; i++) Player.RunFrame();
+        Assert.Same(opener.gameObject, EventSystem.current.currentSelectedGameObject);
+    }
+
     private static string Move(Session s, MoveDirection direction, GameObject from = null)
     {
         if (from != null) EventUtils.Select(from);

@@ -102,6 +102,26 @@ public class StoryTests
     }
 
     [Fact]
+    public void SkipAndTheFavouriteReannounceTheirStateButNotUnderAChangedSprite()
+    {
+        using var s = new Session();
+        var (panel, _) = Story(s);
+        Assert.Equal("Favorite voices, off, button.", Press(s, "leftBracket"));
+        var mark = s.Spoken.Length;
+        Host.Child(panel, Printer + "VoiceCollectToggle").GetComponent<Toggle>().isOn = true;
+        Assert.Equal(new[] { "Favorite voices, on, button." }, s.SpokenSince(mark));
+        for (var i = 0; i < 4; i++) Press(s, "leftBracket");
+        Assert.Equal("Skip, off, button.", Press(s, "leftBracket"));
+        mark = s.Spoken.Length;
+        s.Host.Script.SkipActive = true;
+        Assert.Equal(new[] { "Skip, on, button." }, s.SpokenSince(mark));
+        Host.Child(panel, Printer + "ControlPanel/Buttons (1)/SkipButton").GetComponent<Image>().sprite = new Sprite { name = "other" };
+        s.Host.Script.SkipActive = false;
+        Assert.True(s.Logged("[ERROR] story_image_changed"));
+        Assert.DoesNotContain("Skip, off, button.", s.SpokenSince(mark));
+    }
+
+    [Fact]
     public void KeysActOnlyInTheStoryContext()
     {
         using var s = new Session();
