@@ -15,7 +15,7 @@ namespace LL.PublicModel
     public sealed class LL_CGEntry { public string Name; public Texture2D[] Textures = []; public bool[] Unlocked = []; }
     public sealed class LL_MusicEntry { public string Name, AuthorName; public bool Unlocked = true; }
     public sealed class LL_OtherGalleryEntry { public string Name; public Sprite Image; }
-    public sealed class LL_FavoriteMessage { public string AuthorName, Message, Voice; }
+    public sealed class LL_FavoriteMessage { public string AuthorName, Message; }
 }
 
 namespace LL.Naninovel.UI
@@ -172,7 +172,6 @@ namespace LL.Naninovel.UI
     public class CGViewerPanel : ScriptableUIBehaviour
     {
         public Queue<Texture2D> TextureQueue = new();
-        public Texture2D CurrentTexture;
         Button clicks;
 
         void Awake() { FocusObject = gameObject; FocusModeType = FocusMode.Visibility; }
@@ -188,7 +187,7 @@ namespace LL.Naninovel.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowNextTexture()
         {
-            if (TextureQueue.Count > 0) CurrentTexture = TextureQueue.Dequeue();
+            if (TextureQueue.Count > 0) TextureQueue.Dequeue();
             else SetVisibility(false);
         }
 
@@ -196,7 +195,7 @@ namespace LL.Naninovel.UI
         protected override void HandleVisibilityChanged(bool visible)
         {
             base.HandleVisibilityChanged(visible);
-            if (!visible) { TextureQueue.Clear(); CurrentTexture = null; }
+            if (!visible) TextureQueue.Clear();
         }
     }
 

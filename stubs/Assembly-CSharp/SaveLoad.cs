@@ -57,9 +57,8 @@ namespace LL.SaveLoad
         public LL_SaveLoadPageList pageList;
         public LL_GameStateSlotsGrid loadGrid, quickLoadGrid, autoSaveGrid, saveGrid;
         public Button returnButton;
-        // Host-side: the state a save made now would write; the state the last load picked.
+        // Host-side: the state a save made now would write.
         public Func<GameStateMap> CurrentState;
-        public GameStateMap LoadedState;
         public LL_SaveLoadMode PresentationMode { get; private set; } = LL_SaveLoadMode.Load;
         public bool IsLoadMode => PresentationMode == LL_SaveLoadMode.Load;
         bool wired;
@@ -109,7 +108,6 @@ namespace LL.SaveLoad
             if (IsLoadMode)
             {
                 if (slot.Empty) return;
-                LoadedState = slot.State;
                 ChangeVisibility(false);
             }
             else if (grid == saveGrid && !slot.IsLocked && CurrentState != null)

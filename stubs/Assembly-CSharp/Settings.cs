@@ -11,7 +11,7 @@ public class ShortcutPanelController : MonoBehaviour
 {
     private GameObject ShortcutPanel;
     // Host-side: the overlay object (the inspector reference in the game).
-    public GameObject Panel { get => ShortcutPanel; set => ShortcutPanel = value; }
+    public GameObject Panel { set => ShortcutPanel = value; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowShortcutPanel() { if (ShortcutPanel != null) ShortcutPanel.SetActive(true); }
@@ -62,7 +62,7 @@ namespace LL.Behaviors
     {
         bool hasFavorites = true;
         // Host-side: whether any favourite voice exists; a change refreshes the button's visibility.
-        public bool HasFavorites { get => hasFavorites; set { hasFavorites = value; RefreshVisibility(); } }
+        public bool HasFavorites { set { hasFavorites = value; RefreshVisibility(); } }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RefreshVisibility() => gameObject.SetActive(hasFavorites);

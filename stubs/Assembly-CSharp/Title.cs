@@ -45,7 +45,7 @@ namespace LL.Naninovel.UI
 // An intro sequence asset: its items are shown one step each, in order.
 public class LLIntroSequence : ScriptableObject
 {
-    public enum ItemKind { Image, Blank }
+    public enum ItemKind { Image }
 
     public class Item
     {
@@ -70,7 +70,6 @@ public class LLIntroSequencePlayer : MonoBehaviour
     GameObject timelineRoot;
     LLIntroSequence sequence;
     public int CurrentStep { get; private set; } = -1;
-    public bool Playing => sequence != null;
 
     // Host-side: builds the timeline of the sequence and shows its first step.
     public void Play(LLIntroSequence sequence)

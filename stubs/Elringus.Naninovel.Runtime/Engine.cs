@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Naninovel.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -64,9 +63,7 @@ namespace Naninovel
     {
         List<Action> continuations = new();
         public bool IsCompleted { get; private set; }
-        public static UniTask CompletedTask { get; } = Completed();
 
-        static UniTask Completed() { var task = new UniTask(); task.Complete(); return task; }
         public static UniTask NextFrame() { var task = new UniTask(); Player.Schedule(task.Complete); return task; }
 
         // Checks the condition once per frame, starting with the next one.
@@ -110,14 +107,9 @@ namespace Naninovel
         }
     }
 
-    public readonly struct AsyncToken
-    {
-        readonly CancellationToken token;
-        public AsyncToken(CancellationToken token) => this.token = token;
-        public bool Canceled => token.IsCancellationRequested;
-    }
+    public readonly struct AsyncToken { }
 
-    public enum InputMode { MouseAndKeyboard, Gamepad, Touch }
+    public enum InputMode { MouseAndKeyboard, Gamepad }
 
     public interface IUIManager
     {
@@ -155,9 +147,8 @@ namespace Naninovel
 
     public class LocaleChangedArgs
     {
-        public LocaleChangedArgs(string currentLocale, string previousLocale) { CurrentLocale = currentLocale; PreviousLocale = previousLocale; }
+        public LocaleChangedArgs(string currentLocale) { CurrentLocale = currentLocale; }
         public string CurrentLocale { get; }
-        public string PreviousLocale { get; }
     }
 
     public interface ILocalizationManager
@@ -174,7 +165,7 @@ namespace Naninovel
 
     public class InputConfiguration
     {
-        public InputActionAsset InputActions { get; set; } = new InputActionAsset();
+        public InputActionAsset InputActions { get; } = new InputActionAsset();
         public List<InputBinding> Bindings { get; } = new();
     }
 
@@ -224,7 +215,6 @@ namespace Naninovel
         InputMode inputMode = InputMode.MouseAndKeyboard;
 
         public bool ProcessInput { get; set; } = true;
-        public IReadOnlyList<IManagedUI> BlockingUIs => blockers.Select(b => b.ui).ToList();
 
         // Changing the mode reaches HandleInputModeChanged of each enabled CustomUI.
         public InputMode InputMode
@@ -290,7 +280,7 @@ namespace Naninovel
         public string SelectedLocale
         {
             get => locale;
-            set { if (locale == value) return; var previous = locale; locale = value; OnLocaleChanged?.Invoke(new LocaleChangedArgs(value, previous)); }
+            set { if (locale == value) return; locale = value; OnLocaleChanged?.Invoke(new LocaleChangedArgs(value)); }
         }
     }
 
@@ -307,8 +297,5 @@ namespace Naninovel
 namespace Naninovel.Commands
 {
     // Base of a script command; a command runs once when the script player reaches it.
-    public abstract class Command
-    {
-        public abstract UniTask Execute(AsyncToken asyncToken = default);
-    }
+    public abstract class Command { }
 }

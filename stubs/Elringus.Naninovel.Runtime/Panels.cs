@@ -39,17 +39,14 @@ namespace Naninovel.UI
     public class UITextPrinterPanel : CustomUI
     {
         public string PrintedText { get; private set; } = "";
-        // 0 while the printed text is being revealed, 1 once all of it shows.
-        public float RevealProgress { get; private set; } = 1;
 
-        public virtual void SetPrintedText(string text) { PrintedText = text ?? ""; RevealProgress = 0; }
+        public virtual void SetPrintedText(string text) => PrintedText = text ?? "";
 
-        // Reveals one character per revealDelay seconds (at least one frame); cancelling shows the rest at once.
+        // Reveals one character per revealDelay seconds (at least one frame).
         public virtual UniTask RevealPrintedText(float revealDelay, AsyncToken asyncToken)
         {
-            RevealProgress = 0;
             var until = Time.realtimeSinceStartup + revealDelay * PrintedText.Length;
-            return UniTask.WaitUntil(() => asyncToken.Canceled || Time.realtimeSinceStartup >= until).ContinueWith(() => RevealProgress = 1);
+            return UniTask.WaitUntil(() => Time.realtimeSinceStartup >= until);
         }
     }
 
@@ -60,13 +57,9 @@ namespace Naninovel.UI
 
     public class ChoiceHandlerButton : ScriptableUIBehaviour
     {
-        public string Summary { get; private set; }
-        public bool Locked { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize(string summary, bool locked)
         {
-            Summary = summary; Locked = locked;
             var button = GetComponent<Button>();
             if (button == null) return;
             if (button is LabeledButton { Label: { } label } && label != null) label.text = summary;
@@ -76,7 +69,6 @@ namespace Naninovel.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void HandleLockChanged(bool locked)
         {
-            Locked = locked;
             var button = GetComponent<Button>();
             if (button != null) button.interactable = !locked;
         }
@@ -102,11 +94,11 @@ namespace Naninovel.UI
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public ChoiceHandlerButton AddChoiceButton(string summary, bool locked = false)
+        public ChoiceHandlerButton AddChoiceButton(string summary)
         {
             var button = CreateChoiceButton();
             choiceButtons.Add(button);
-            button.Initialize(summary, locked);
+            button.Initialize(summary, false);
             button.SetVisibility(true);
             return button;
         }
@@ -165,9 +157,9 @@ namespace Naninovel.UI
     public class BacklogPanel : CustomUI
     {
         protected readonly LinkedList<BacklogMessageUI> messages = new();
-        public int Capacity { get; set; } = 300;
+        public int Capacity { get; } = 300;
         // Height a row gets when its own sizeDelta gives none.
-        public float MessageHeight { get; set; } = 100;
+        public float MessageHeight { get; } = 100;
 
         // Rows go under the scroll view's content when the panel has one.
         protected virtual Transform MessagesContainer
@@ -238,7 +230,7 @@ namespace Naninovel.UI
     {
         protected readonly List<TSlot> slots = new();
         public IReadOnlyList<TSlot> Slots => slots;
-        public int ItemsPerPage { get; set; } = 6;
+        public int ItemsPerPage { get; } = 6;
         public int ItemsCount { get; private set; }
         public int CurrentPage { get; private set; } = 1;
         public int PageCount => Math.Max(1, (ItemsCount + ItemsPerPage - 1) / ItemsPerPage);

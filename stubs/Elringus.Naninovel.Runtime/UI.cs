@@ -20,8 +20,6 @@ namespace Naninovel
         public bool Visible { get; private set; }
         public GameObject FocusObject { get; set; }
         public FocusMode FocusModeType { get; set; }
-        // Fade time ChangeVisibility uses when no duration is given.
-        public float FadeDuration { get; set; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetVisibility(bool visible)
@@ -35,9 +33,9 @@ namespace Naninovel
         public UniTask ChangeVisibility(bool visible, float? duration = null, AsyncToken asyncToken = default)
         {
             var version = ++visibilityVersion;
-            return UniTask.Delay(duration ?? FadeDuration).ContinueWith(() =>
+            return UniTask.Delay(duration ?? 0).ContinueWith(() =>
             {
-                if (version == visibilityVersion && !asyncToken.Canceled && this != null) ApplyVisibility(visible);
+                if (version == visibilityVersion && this != null) ApplyVisibility(visible);
             });
         }
 
@@ -102,7 +100,6 @@ namespace Naninovel.UI
     {
         bool Visible { get; }
         void SetVisibility(bool visible);
-        UniTask ChangeVisibility(bool visible, float? duration = null, AsyncToken asyncToken = default);
     }
 
     public interface ISettingsUI : IManagedUI { }
@@ -110,14 +107,12 @@ namespace Naninovel.UI
     // The UI manager's record of one registered UI.
     public class ManagedUI
     {
-        public string Name { get; }
-        public GameObject GameObject { get; }
         public IManagedUI UIComponent { get; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ManagedUI(string name, GameObject gameObject, IManagedUI uiComponent)
         {
-            Name = name; GameObject = gameObject; UIComponent = uiComponent;
+            UIComponent = uiComponent;
         }
     }
 

@@ -16,16 +16,11 @@ public class BaseEventData
 {
     public BaseEventData(EventSystem eventSystem) => this.eventSystem = eventSystem;
     public EventSystem eventSystem { get; }
-    public GameObject selectedObject
-    {
-        get => eventSystem?.currentSelectedGameObject;
-        set => eventSystem.SetSelectedGameObject(value, this);
-    }
 }
 
 public class PointerEventData : BaseEventData
 {
-    public enum InputButton { Left, Right, Middle }
+    public enum InputButton { Left }
     public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     public InputButton button { get; set; }
 }

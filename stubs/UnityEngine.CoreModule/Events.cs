@@ -11,7 +11,6 @@ public class UnityEvent
 {
     readonly List<UnityAction> m_calls = new();
     public void AddListener(UnityAction call) => m_calls.Add(call);
-    public void RemoveListener(UnityAction call) => m_calls.Remove(call);
     public void Invoke() { foreach (var c in m_calls.ToArray()) c(); }
 }
 

@@ -5,23 +5,17 @@ using System.Linq;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Button }
 
     public sealed class InputAction : IDisposable
     {
-        public readonly struct CallbackContext
-        {
-            internal CallbackContext(InputAction action) => this.action = action;
-            public InputAction action { get; }
-        }
+        public readonly struct CallbackContext { }
 
         internal static readonly List<InputAction> enabledActions = new();
 
         public InputAction(string name = null, InputActionType type = default, string binding = null)
-        { this.name = name ?? ""; this.type = type; this.binding = binding; }
+        { this.binding = binding; }
 
-        public string name { get; }
-        public InputActionType type { get; }
         public string binding { get; }
         public bool enabled { get; private set; }
         public event Action<CallbackContext> performed;
@@ -32,7 +26,7 @@ namespace UnityEngine.InputSystem
 
         internal void Perform()
         {
-            try { performed?.Invoke(new CallbackContext(this)); } catch (Exception x) { Player.LogException(x); }
+            try { performed?.Invoke(default); } catch (Exception x) { Player.LogException(x); }
         }
     }
 
@@ -43,14 +37,14 @@ namespace UnityEngine.InputSystem
         // Host-side: registers an action under "Map/Action".
         public void AddAction(string path, InputAction action) => m_actions.Add((path, action));
 
-        // "Map/Action" or a bare action name, case-insensitive; null when missing unless throwIfNotFound.
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        // "Map/Action" or a bare action name, case-insensitive; null when missing.
+        public InputAction FindAction(string actionNameOrId)
         {
             foreach (var (path, action) in m_actions)
                 if (string.Equals(path, actionNameOrId, StringComparison.OrdinalIgnoreCase)
                     || !actionNameOrId.Contains('/') && string.Equals(path[(path.IndexOf('/') + 1)..], actionNameOrId, StringComparison.OrdinalIgnoreCase))
                     return action;
-            return throwIfNotFound ? throw new ArgumentException($"No action '{actionNameOrId}' in asset '{name}'") : null;
+            return null;
         }
     }
 

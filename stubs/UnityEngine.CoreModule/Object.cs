@@ -38,18 +38,12 @@ public class ScriptableObject : Object { }
 
 public sealed class Sprite : Object { }
 
-public class Texture2D : Object
-{
-    public Texture2D(int width = 1, int height = 1) { this.width = width; this.height = height; }
-    public int width { get; }
-    public int height { get; }
-}
+public class Texture2D : Object { }
 
 public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public static Vector2 zero => default;
     public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
@@ -69,7 +63,6 @@ public sealed class GameObject : Object
         components.Add(transform);
         Player.objects.Add(this);
     }
-    public GameObject() : this("New Game Object") { }
 
     public void SetActive(bool value)
     {
@@ -166,10 +159,8 @@ public class Component : Object
 
 public class Behaviour : Component
 {
-    bool m_enabled = true;
     internal bool awoken, live, started;
 
-    public bool enabled { get => m_enabled; set { m_enabled = value; UpdateState(); } }
     public bool isActiveAndEnabled => live;
 
     // Awake on first activity; OnEnable/OnDisable whenever "enabled and active in hierarchy" flips.
@@ -177,7 +168,7 @@ public class Behaviour : Component
     {
         if (destroyed) return;
         if (!awoken && !dying && go.activeInHierarchy) { awoken = true; Player.Send(this, "Awake"); }
-        bool want = m_enabled && !dying && !destroyed && go.activeInHierarchy;
+        bool want = !dying && !destroyed && go.activeInHierarchy;
         if (want == live) return;
         live = want;
         if (want) { if (!started) Player.pendingStart.Add(this); Player.Send(this, "OnEnable"); }
@@ -208,7 +199,7 @@ public class Transform : Component
     internal Transform m_parent;
     internal readonly List<Transform> children = new();
 
-    public Transform parent { get => m_parent; set => SetParent(value); }
+    public Transform parent => m_parent;
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
     public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.children.IndexOf(this);

@@ -5,7 +5,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement;
 
-public enum LoadSceneMode { Single, Additive }
+public enum LoadSceneMode { Single }
 
 public readonly struct Scene
 {
@@ -16,7 +16,6 @@ public readonly struct Scene
     public string name => m_name ?? "";
     public string path => m_path ?? "";
     public int buildIndex => m_handle == 0 ? -1 : m_index;
-    public int handle => m_handle;
     public bool IsValid() => m_handle != 0;
 }
 

@@ -11,13 +11,10 @@ namespace TMPro;
 public struct TMP_CharacterInfo
 {
     public char character;
-    public int index;
-    public bool isVisible;
 }
 
 public class TMP_TextInfo
 {
-    public int characterCount;
     public int lineCount;
     public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
 }
@@ -50,7 +47,7 @@ public abstract class TMP_Text : MonoBehaviour
 
     public string text { get => m_text; set { value ??= ""; if (value == m_text) return; m_text = value; havePropertiesChanged = true; } }
     public bool havePropertiesChanged { get; set; }
-    public float fontSize { get; set; } = 36;
+    public float fontSize { get; } = 36;
     public TMP_TextInfo textInfo { get; } = new();
 
     public string GetParsedText() => m_parsedText;
@@ -66,9 +63,9 @@ public abstract class TMP_Text : MonoBehaviour
             var info = textInfo;
             if (info.characterInfo.Length < parsed.Length) info.characterInfo = new TMP_CharacterInfo[Math.Max(parsed.Length, info.characterInfo.Length * 2)];
             for (int i = 0; i < parsed.Length; i++)
-                info.characterInfo[i] = new TMP_CharacterInfo { character = parsed[i], index = i, isVisible = !char.IsWhiteSpace(parsed[i]) };
+                info.characterInfo[i] = new TMP_CharacterInfo { character = parsed[i] };
             var lines = parsed.Split('\n');
-            info.characterCount = m_totalCharacterCount = parsed.Length;
+            m_totalCharacterCount = parsed.Length;
             info.lineCount = parsed.Length == 0 ? 0 : lines.Length;
             m_parsedText = parsed;
             // Monospace estimate: half an em per character, one em per line.

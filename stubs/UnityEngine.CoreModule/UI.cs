@@ -38,13 +38,13 @@ public class Selectable : MonoBehaviour, IMoveHandler
         }
     }
 
-    // False when not interactable or under a non-interactable, enabled CanvasGroup.
+    // False when not interactable or under a non-interactable CanvasGroup.
     public bool IsInteractable()
     {
         if (!m_interactable) return false;
         for (var t = transform; t != null; t = t.parent)
             foreach (var g in t.gameObject.GetComponents<CanvasGroup>())
-                if (g.enabled && !g.interactable) return false;
+                if (!g.interactable) return false;
         return true;
     }
 
@@ -85,7 +85,7 @@ public class Selectable : MonoBehaviour, IMoveHandler
 
 public class Button : Selectable, IPointerClickHandler
 {
-    public UnityEvent onClick { get; set; } = new();
+    public UnityEvent onClick { get; } = new();
     public virtual void OnPointerClick(PointerEventData eventData)
     {
         if (eventData.button == PointerEventData.InputButton.Left && isActiveAndEnabled && IsInteractable()) onClick.Invoke();
@@ -95,7 +95,7 @@ public class Button : Selectable, IPointerClickHandler
 public class Toggle : Selectable, IPointerClickHandler
 {
     bool m_isOn;
-    public UnityEvent<bool> onValueChanged { get; set; } = new();
+    public UnityEvent<bool> onValueChanged { get; } = new();
     public bool isOn { get => m_isOn; set { if (m_isOn == value) return; m_isOn = value; onValueChanged.Invoke(value); } }
     public void SetIsOnWithoutNotify(bool value) => m_isOn = value;
     public virtual void OnPointerClick(PointerEventData eventData)
@@ -107,15 +107,9 @@ public class Toggle : Selectable, IPointerClickHandler
 public class Slider : Selectable
 {
     float m_value, m_min, m_max = 1;
-    public UnityEvent<float> onValueChanged { get; set; } = new();
-    public float minValue { get => m_min; set { m_min = value; SetValueWithoutNotify(m_value); } }
-    public float maxValue { get => m_max; set { m_max = value; SetValueWithoutNotify(m_value); } }
+    public UnityEvent<float> onValueChanged { get; } = new();
     public float value { get => m_value; set { float old = m_value; SetValueWithoutNotify(value); if (m_value != old) onValueChanged.Invoke(m_value); } }
-    public float normalizedValue
-    {
-        get => m_max == m_min ? 0 : (m_value - m_min) / (m_max - m_min);
-        set => this.value = m_min + Math.Clamp(value, 0, 1) * (m_max - m_min);
-    }
+    public float normalizedValue => m_max == m_min ? 0 : (m_value - m_min) / (m_max - m_min);
     public void SetValueWithoutNotify(float input) => m_value = Math.Clamp(input, Math.Min(m_min, m_max), Math.Max(m_min, m_max));
 }
 
