@@ -67,7 +67,7 @@ public class BacklogTests
         Assert.Equal(50, content.anchoredPosition.y); // the newest row (100..200) scrolled into the 150 viewport
         EventSystem.current.Move(MoveDirection.Right);
         Assert.Equal("Favorite voices, not selected, checkbox.", s.Last);
-        ExecuteEvents.Execute(Selected, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        Session.Click(Selected);
         Assert.Equal("Favorite voices, selected, checkbox.", s.Last);
         EventSystem.current.Move(MoveDirection.Up);
         Assert.Equal("Good. Favorite voices, not selected, checkbox.", s.Last);

@@ -33,7 +33,7 @@ public class GalleryTests
         return page;
     }
 
-    static void Click(Component target) => ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+    static void Click(Component target) => Session.Click(target.gameObject);
     static GameObject Selected => EventSystem.current.currentSelectedGameObject;
 
     // The other-images page: two tabs, collapse and return buttons with labels, and its background and character slots.

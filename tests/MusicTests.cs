@@ -63,7 +63,7 @@ public class MusicTests
         return page;
     }
 
-    static void Click(Component target) => ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+    static void Click(Component target) => Session.Click(target.gameObject);
     static void Move(MoveDirection direction) => EventSystem.current.Move(direction);
 
     [Fact]

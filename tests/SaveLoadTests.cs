@@ -109,7 +109,7 @@ public class SaveLoadTests
 
     private static void Click(GameObject target)
     {
-        ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+        Session.Click(target);
         Player.RunFrame();
     }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +28,9 @@ public sealed class Session : IDisposable
     // What was spoken since the mark, e.g. var mark = s.Spoken.Length; ...; s.SpokenSince(mark).
     public string[] SpokenSince(int mark) => Spoken.Skip(mark).ToArray();
     public bool Logged(string part) => Log.Any(line => line.Contains(part));
+
+    // A left click on the object, as the pointer module sends it.
+    public static void Click(GameObject target) => ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
 
     public void Dispose()
     {

@@ -47,7 +47,7 @@ public class SettingsTests : IDisposable
     static GameObject Control(Component menu, string path) => menu.transform.Find(path).gameObject;
     static string Selected => EventSystem.current.currentSelectedGameObject?.name;
     static void Move(MoveDirection direction) => EventSystem.current.Move(direction);
-    static void Click(GameObject target) => ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+    static void Click(GameObject target) => Session.Click(target);
 
     [Fact]
     public void TheSettingsPageSpeaksEachControlAndGivesFocusBackWhenHidden()
