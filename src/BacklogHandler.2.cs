@@ -132,15 +132,29 @@ internal sealed class BacklogPageHandler
             // were replaced.
             if (_lastRead?.Native == _messages.Last.Value) _lastRead = null;
         }
+        Forget();
         _mutating = false;
         if (Panel.Visible) RefreshNavigation();
     }
 
     internal void ClearCompleted()
     {
+        Forget();
         _mutating = false;
         _lastRead = null;
         if (_connected && _bound && Panel.Visible) RefreshNavigation();
+    }
+
+    /// <summary>
+    /// Drops the rows and controls of records the game removed from its list (cleared, or the
+    /// oldest past capacity), so later refreshes no longer visit them.
+    /// </summary>
+    private void Forget()
+    {
+        var kept = new HashSet<BacklogMessageUI>(_messages);
+        foreach (var native in new List<BacklogMessageUI>(_rows.Keys))
+            if (!kept.Contains(native)) _rows.Remove(native);
+        _controls.RemoveAll(control => control.Message != null && !_rows.ContainsKey(control.Message.Native));
     }
 
     internal void MessageChanged(BacklogMessageUI native)
