@@ -29,9 +29,9 @@ internal sealed class StoryPageHandler
 
     internal void Bind()
     {
-        var dialogueTransform = Panel.transform.Find("Content/PrinterPanel/Printer/TextPanel/DialogueText");
-        _authorPanel = Panel.transform.Find("Content/PrinterPanel/Printer/AuthorNamePanel");
-        var authorText = Panel.transform.Find("Content/PrinterPanel/Printer/AuthorNamePanel/AuthorNameText");
+        var dialogueTransform = Panel.transform.Find(_printerPath + "TextPanel/DialogueText");
+        _authorPanel = Panel.transform.Find(_printerPath + "AuthorNamePanel");
+        var authorText = Panel.transform.Find(_printerPath + "AuthorNamePanel/AuthorNameText");
         if (dialogueTransform == null || _authorPanel == null || authorText == null)
         {
             DebugLogger.Error("story_text_missing", "Verified dialogue/name component paths are unavailable.");
@@ -114,7 +114,7 @@ internal sealed class StoryPageHandler
             author = _author.GetParsedText();
         }
         Main.Log.LogInfo($"[STORY_TEXT] event={reason} object='{Panel.gameObject.name}' characters={text.Length} named={!string.IsNullOrWhiteSpace(author)}");
-        ScreenReader.Say(string.IsNullOrWhiteSpace(author) ? Loc.Get("story_text", text) : Loc.Get("story_named_text", author!, text));
+        ScreenReader.Say(string.IsNullOrWhiteSpace(author) ? Loc.Get("story_text", text) : Loc.Get("story_named_text", author, text));
     }
 
     internal void Browse(int direction)
