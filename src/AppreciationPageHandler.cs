@@ -278,7 +278,7 @@ namespace AlvaVel
             for (var i = _controls.Count - 1; i >= 0; i--)
             {
                 var item = _controls[i];
-                if (item == null || item.Control == null) { if (item != null) { _owner.Forget(item); item.Disconnect(); } _controls.RemoveAt(i); continue; }
+                if (item == null || item.Control == null) { if (item != null) { _owner.Forget(item); item.Disconnect(); } _controls.RemoveAt(i); }
             }
             var available = new List<AppreciationControlHandler>();
             foreach (var item in _controls) if (IsAvailable(item)) available.Add(item);

@@ -154,7 +154,7 @@ internal sealed class ConfirmationHandler
         if (__state.Page == null) return;
         // For an animated change, completion waits until the returned task has finished, not until
         // the call returns.
-        __result = __result.ContinueWith(delegate { __state.Page.CompleteVisibility(visible, __state.Revision); return; });
+        __result = __result.ContinueWith(delegate { __state.Page.CompleteVisibility(visible, __state.Revision); });
     }
 
     private static void InputModePostfix(CustomUI __instance, InputMode mode)

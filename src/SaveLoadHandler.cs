@@ -152,9 +152,9 @@ internal sealed class SaveLoadHandler
         // Set only after all three services resolve; a failed lookup leaves it false so a later
         // initialization event can retry.
         _initialized = true;
-        var visible = new List<IManagedUI>();
-        _ui.GetManagedUIs(visible);
-        foreach (var native in visible)
+        var existing = new List<IManagedUI>();
+        _ui.GetManagedUIs(existing);
+        foreach (var native in existing)
         {
             Register(native);
         }

@@ -281,7 +281,7 @@ internal sealed class SaveLoadPageHandler
     {
         // The opener is captured only on a hidden-to-shown change, before the menu takes
         // selection, so that ReturnFocus can give focus back to the control that opened the menu.
-        if (visible && !Panel.Visible) { GameObject src = EventUtils.Selected; _opener = src == null ? null : src.GetComponent<Selectable>(); _openerPage = src == null ? null : src.GetComponentInParent<CustomUI>(true); _needsOpen = true; }
+        if (visible && !Panel.Visible) { GameObject selected = EventUtils.Selected; _opener = selected == null ? null : selected.GetComponent<Selectable>(); _openerPage = selected == null ? null : selected.GetComponentInParent<CustomUI>(true); _needsOpen = true; }
         // Every visibility change bumps the revision. A CompleteVisibility call carrying an older
         // revision is ignored, so a hide or show that starts later wins over an earlier one still
         // pending.
